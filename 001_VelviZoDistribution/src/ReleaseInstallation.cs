@@ -115,7 +115,7 @@ public sealed partial class ReleaseInstallation
             archived = ReleaseDelta.ChangedFiles(baseRelease, release);
         }
         NoLinks(Path.GetFullPath(packagePath));
-        await using var input = new FileStream(packagePath, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, useAsync: true);
+        using var input = new FileStream(packagePath, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, useAsync: true);
         progress?.Report(new("verify", 0, 0));
         // Full packages are bound to the signed size and SHA-256 before any entry is read. Deltas
         // have no signed archive hash, so they are bounded only by size here and rely on the
@@ -165,7 +165,7 @@ public sealed partial class ReleaseInstallation
                 // duplicate entries.
                 if (!ReleaseTrust.SafePath(entry.FullName) || !seen.Add(entry.FullName) || !archived.TryGetValue(entry.FullName, out var file) || entry.FullName != file.Path || entry.Length != file.Bytes) throw new InvalidDataException("Unlisted or invalid archive file");
                 var output = Path.Combine(staging, "app", file.Path.Replace('/', Path.DirectorySeparatorChar));
-                await using var inputFile = entry.Open();
+                using var inputFile = entry.Open();
                 await CopyVerifiedFile(inputFile, output, file, stop);
                 if (seen.Count % 20 == 0 || seen.Count == expected.Count) progress?.Report(new("install", seen.Count, expected.Count));
             }
@@ -182,7 +182,7 @@ public sealed partial class ReleaseInstallation
                     var relative = file.Path.Replace('/', Path.DirectorySeparatorChar);
                     var source = At("versions", baseReleaseId, "app", relative);
                     NoLinks(source);
-                    await using var inputFile = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, useAsync: true);
+                    using var inputFile = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, useAsync: true);
                     if (inputFile.Length != file.Bytes) throw new InvalidDataException("Installed delta source length mismatch");
                     await CopyVerifiedFile(inputFile, Path.Combine(staging, "app", relative), file, stop);
                     if (++seenBefore % 20 == 0 || seenBefore == expected.Count) progress?.Report(new("install", seenBefore, expected.Count));
@@ -238,7 +238,7 @@ public sealed partial class ReleaseInstallation
         var target = new FileStream(output, FileMode.CreateNew, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true);
         try
         {
-            await using (target)
+            using (target)
             {
                 using var hash = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256);
                 var buffer = ArrayPool<byte>.Shared.Rent(64 * 1024);

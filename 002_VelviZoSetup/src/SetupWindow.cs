@@ -109,7 +109,7 @@ sealed partial class SetupWindow : Form {
         primary.Click += async (_, _) => { if (complete) { if (updateAndLaunch || runAfter.Checked) await Launch(); else Close(); } else await Install(); }; browse.Click += (_, _) => {
             // The dialog opens at the parent of the current path, because the path normally ends
             // in the VelviZo folder itself.
-            using var dialog=new FolderBrowserDialog{Description="Выберите папку для VelviZo",UseDescriptionForTitle=true}; dialog.SelectedPath=Path.GetDirectoryName(folder.Text)??"";
+            using var dialog=new FolderBrowserDialog{Description="Выберите папку для VelviZo"}; dialog.SelectedPath=Path.GetDirectoryName(folder.Text)??"";
             // The chosen folder is used as is only if it is named VelviZo or already holds an
             // installation. Otherwise an VelviZo subfolder is appended, so picking a broad folder
             // does not install into it directly.
@@ -156,7 +156,7 @@ sealed partial class SetupWindow : Form {
             // installation.json and is not empty is refused, so setup never writes into an
             // unrelated populated directory. These failures show as status text and do not start
             // Action.
-            try { var root=Path.GetFullPath(folder.Text.Trim());var candidate=new ReleaseInstallation(root,trust,null);if(Directory.Exists(root)&&!File.Exists(Path.Combine(root,"installation.json"))&&Directory.EnumerateFileSystemEntries(root).Any())throw new IOException("Выберите пустую отдельную папку для VelviZo.");if(originalRoot is not null&&!root.Equals(originalRoot,StringComparison.OrdinalIgnoreCase)&&!root.StartsWith(originalRoot+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)&&!originalRoot.StartsWith(root+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new IOException("Новая папка не должна находиться внутри прежней установки или содержать её.");installation=candidate; } catch (Exception exception) when (exception is IOException or ArgumentException or NotSupportedException) { status.Text = exception.Message; return; }
+            try { var root=Path.GetFullPath(folder.Text.Trim());var candidate=new ReleaseInstallation(root,trust,null);if(Directory.Exists(root)&&!File.Exists(Path.Combine(root,"installation.json"))&&Directory.EnumerateFileSystemEntries(root).Any())throw new IOException("Выберите пустую отдельную папку для VelviZo.");if(originalRoot is not null&&!root.Equals(originalRoot,StringComparison.OrdinalIgnoreCase)&&(root.StartsWith(originalRoot+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)||originalRoot.StartsWith(root+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)))throw new IOException("Новая папка не должна находиться внутри прежней установки или содержать её.");installation=candidate; } catch (Exception exception) when (exception is IOException or ArgumentException or NotSupportedException) { status.Text = exception.Message; return; }
         } else updateAttempted=true;
         string? ownCache=null;
         await Action(async () => ownCache = await InstallReleaseAsync());

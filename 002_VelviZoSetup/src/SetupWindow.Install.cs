@@ -1,0 +1,44 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using VelviZo.Distribution;
+
+namespace VelviZo.Setup;
+
+sealed partial class SetupWindow {
+    /// <summary>Installs the given release or the feed's, and returns the download folder to clean (null when none).</summary>
+    async Task<string?> InstallReleaseAsync() {
+        if (!updateAndLaunch) RequireWebView();
+        var stop = operation!.Token;
+        var report = new Progress<ReleaseProgress>(Announce);
+        options.Visible = false; working.Visible = true;
+        string? downloads = null;
+        VerifiedRelease release;
+        string archive;
+        if (manifest is not null && package is not null) {
+            release = trust.Verify(ReleaseInstallation.ReadBounded(manifest, 16_000_000), true);
+            EnsureSpace(release.Manifest.PackageBytes + release.Manifest.Files.Sum(file => file.Bytes));
+            archive = package;
+        } else {
+            using var feed = new ReleaseDownload(trust, "https://updates.vendor.example/v1/subscriber/windows-x64/latest", null);
+            ((IProgress<ReleaseProgress>)report).Report(new("origin", 0, 0));
+            release = await feed.CheckAsync(stop);
+            EnsureSpace(release.Manifest.PackageBytes + release.Manifest.Files.Sum(file => file.Bytes));
+            downloads = Path.Combine(Path.GetTempPath(), "VelviZo-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(downloads);
+            archive = await feed.DownloadAsync(release, downloads, report, stop);
+        }
+        if (updateAndLaunch) await WaitForPreviousClientAsync(stop);
+        await Task.Run(() => installation.InstallAsync(release.Envelope, archive, stop, report), stop);
+        if (originalRoot is not null && !originalRoot.Equals(installation.Root, StringComparison.OrdinalIgnoreCase)) ImportPrevious();
+        await Register();
+        complete = true;
+        phase.Text = updateAndLaunch ? "VelviZo обновлён" : "VelviZo установлен";
+        progress.Style = System.Windows.Forms.ProgressBarStyle.Continuous; progress.Value = 1000;
+        progressText.Text = $"Версия {release.Manifest.Version}";
+        status.Text = updateAndLaunch ? "VelviZo откроется автоматически." : "Установка завершена.";
+        if (updateAndLaunch) { await LaunchCore(true); closeRequested = true; }
+        return downloads;
+    }
+}
