@@ -22,7 +22,6 @@ sealed partial class SetupWindow {
             archive = package;
         } else {
             using var feed = new ReleaseDownload(trust, "https://updates.vendor.example/v1/subscriber/windows-x64/latest", null);
-            ((IProgress<ReleaseProgress>)report).Report(new("origin", 0, 0));
             release = await feed.CheckAsync(stop);
             EnsureSpace(release.Manifest.PackageBytes + release.Manifest.Files.Sum(file => file.Bytes));
             downloads = Path.Combine(Path.GetTempPath(), "VelviZo-" + Guid.NewGuid().ToString("N"));

@@ -80,7 +80,7 @@ sealed partial class SetupWindow : Form {
         var panel = new SetupCard { Dock=DockStyle.Fill, Padding = new(22,12,22,12) };
         panel.Controls.Add(content);
         page.Controls.Add(panel, 0, 2);
-        status.Padding=new(0,14,0,0); page.Controls.Add(status, 0, 3);
+        status.Padding=new(0,14,0,0); status.Dock=DockStyle.Fill; page.Controls.Add(status, 0, 3);
         var actions=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=3};actions.ColumnStyles.Add(new(SizeType.Percent,100));actions.ColumnStyles.Add(new(SizeType.AutoSize));actions.ColumnStyles.Add(new(SizeType.AutoSize));
         actions.Controls.Add(cancel,1,0);actions.Controls.Add(primary,2,0);primary.Margin=Padding.Empty;page.Controls.Add(actions,0,4);
         Controls.Add(page);

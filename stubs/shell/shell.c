@@ -181,20 +181,14 @@ static uint32_t STDCALL p_add_ref(void *s) { return add_ref(from_persist(s)); }
 static uint32_t STDCALL p_release(void *s) { return release(from_persist(s)); }
 static HRESULT STDCALL p_class(void *s, GUID *out) { (void)s; *out = CLSID_ShellLink; return S_OK; }
 static HRESULT STDCALL p_dirty(void *s) { (void)s; return S_OK; }
-static HRESULT STDCALL p_load(void *s, const WCHAR *name, uint32_t mode) {
-    (void)mode;
+static HRESULT on_file(void *s, const WCHAR *name, HRESULT (*action)(Link *, const char *)) {
     char *path = utf8(name);
-    HRESULT result = load(from_persist(s), path);
+    HRESULT result = action(from_persist(s), path);
     free(path);
     return result;
 }
-static HRESULT STDCALL p_save(void *s, const WCHAR *name, int remember) {
-    (void)remember;
-    char *path = utf8(name);
-    HRESULT result = save(from_persist(s), path);
-    free(path);
-    return result;
-}
+static HRESULT STDCALL p_load(void *s, const WCHAR *name, uint32_t mode) { (void)mode; return on_file(s, name, load); }
+static HRESULT STDCALL p_save(void *s, const WCHAR *name, int remember) { (void)remember; return on_file(s, name, save); }
 static HRESULT STDCALL p_save_completed(void *s, const WCHAR *name) { (void)s; (void)name; return S_OK; }
 static HRESULT STDCALL p_current(void *s, WCHAR **out) { (void)s; *out = NULL; return S_FALSE; }
 static void *persist_vtbl[] = {p_query, p_add_ref, p_release, p_class, p_dirty, p_load, p_save, p_save_completed, p_current};

@@ -118,43 +118,46 @@ public sealed class LoopbackFeed : IDisposable
     public void Dispose() => listener.Close();
 }
 
-/// <summary>Runs a setup window in its own message loop, as the program does.</summary>
+/// <summary>Shows setup windows on one UI thread with its own message loop, as the program runs them.</summary>
 sealed class WindowHost : IDisposable
 {
+    static readonly Control Dispatcher = StartUiThread();
     public readonly SetupWindow Window;
-    readonly Thread thread;
-    public WindowHost(Func<SetupWindow> create)
+    public WindowHost(Func<SetupWindow> create) => Window = Ui(() =>
     {
-        var shown = new TaskCompletionSource<SetupWindow>();
-        thread = new Thread(() =>
+        var window = create();
+        window.SnapshotMode = true;
+        window.Show();
+        return window;
+    });
+    static Control StartUiThread()
+    {
+        var ready = new TaskCompletionSource<Control>();
+        var thread = new Thread(() =>
         {
-            var window = create();
-            window.SnapshotMode = true;
-            window.Shown += (_, _) => shown.SetResult(window);
-            Application.Run(window);
-        });
+            var dispatcher = new Control();
+            dispatcher.CreateControl();
+            ready.SetResult(dispatcher);
+            Application.Run();
+        }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        Window = shown.Task.Result;
+        return ready.Task.Result;
     }
-    public T Ui<T>(Func<T> read) => (T)Window.Invoke(read);
+    public T Ui<T>(Func<T> read) => (T)Dispatcher.Invoke(read);
     public T Control<T>(string name) => (T)typeof(SetupWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Window)!;
     public string Text(string label) => Ui(() => Control<Control>(label).Text);
 
-    /// <summary>Runs a private async method of the window on its UI thread.</summary>
+    /// <summary>Runs a private async method of the window on the UI thread.</summary>
     public Task Call(string method)
     {
         var done = new TaskCompletionSource<bool>();
-        Window.BeginInvoke(new Action(async () =>
+        Dispatcher.BeginInvoke(new Action(async () =>
         {
             try { await (Task)typeof(SetupWindow).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(Window, null)!; done.SetResult(true); }
             catch (Exception error) { done.SetException(error); }
         }));
         return done.Task;
     }
-    public void Dispose()
-    {
-        if (thread.IsAlive && !Window.IsDisposed) try { Window.BeginInvoke(new Action(Window.Close)); } catch (InvalidOperationException) { }
-        thread.Join();
-    }
+    public void Dispose() => Ui(() => { if (!Window.IsDisposed) Window.Close(); return 0; });
 }
