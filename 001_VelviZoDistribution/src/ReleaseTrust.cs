@@ -30,9 +30,9 @@ public sealed class ReleaseTrust(ReleaseKey[] keys, string channel, Func<DateTim
         var signed = TranscriptEnvelope.Read(envelope);
         var key = keys.FirstOrDefault(k => k.Id == signed.KeyId) ?? throw new InvalidDataException("Unknown release key");
         if (!Usable(key)) throw new InvalidDataException("Release key is revoked or belongs to another channel");
-        var payload = Convert.FromBase64String(signed.Payload);
+        var payload = Convert.FromBase64String(signed.Payload ?? "");
         using (var rsa = PublicKey(Convert.FromBase64String(key.PublicKeySpki)))
-            if (!rsa.VerifyData(TranscriptEnvelope.Transcript(signed.KeyId, payload), Convert.FromBase64String(signed.Signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
+            if (!rsa.VerifyData(TranscriptEnvelope.Transcript(signed.KeyId, payload), Convert.FromBase64String(signed.Signature ?? ""), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
                 throw new CryptographicException("Invalid release signature");
         var manifest = Parse<ReleaseManifest>(payload);
         var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
