@@ -38,7 +38,7 @@ public class UpdateTests
         using var f = new Fixture(feed.Origin);
         var first = f.Publish(1, ("Velvizo.exe", "client 1"), ("VelviZo.Setup.exe", "setup 1"));
         var second = f.Publish(2, ("Velvizo.exe", "client 2"), ("VelviZo.Setup.exe", "setup 2"));
-        var state = await f.Install(first);
+        await f.Install(first);
         var app = f.AppFolder(first.Id);
         using var check = new InstalledUpdateCheck(f.Trust(), feed.Latest);
         feed.Folder = Path.Combine(f.Output(1), "feed");
@@ -55,7 +55,6 @@ public class UpdateTests
         await Assert.ThrowsAsync<IOException>(() => check.CheckAsync(app));
         feed.Folder = Path.Combine(f.Output(1), "feed");
         await Assert.ThrowsAsync<IOException>(() => check.CheckAsync(f.AppFolder(second.Id)));
-        Assert.NotNull(state);
     }
 }
 
