@@ -13,17 +13,13 @@ sealed partial class SetupWindow {
         var stop = operation!.Token;
         var report = new Progress<ReleaseProgress>(Announce);
         options.Visible = false; working.Visible = true;
+        // The release given on the command line is installed as it is; otherwise the feed's is downloaded.
+        using var feed = manifest is not null && package is not null ? null : new ReleaseDownload(trust, "https://updates.vendor.example/v1/subscriber/windows-x64/latest", null);
+        var release = feed is null ? trust.Verify(ReleaseInstallation.ReadBounded(manifest!, 16_000_000), true) : await feed.CheckAsync(stop);
+        EnsureSpace(release.Manifest.PackageBytes + release.Manifest.Files.Sum(file => file.Bytes));
         string? downloads = null;
-        VerifiedRelease release;
-        string archive;
-        if (manifest is not null && package is not null) {
-            release = trust.Verify(ReleaseInstallation.ReadBounded(manifest, 16_000_000), true);
-            EnsureSpace(release.Manifest.PackageBytes + release.Manifest.Files.Sum(file => file.Bytes));
-            archive = package;
-        } else {
-            using var feed = new ReleaseDownload(trust, "https://updates.vendor.example/v1/subscriber/windows-x64/latest", null);
-            release = await feed.CheckAsync(stop);
-            EnsureSpace(release.Manifest.PackageBytes + release.Manifest.Files.Sum(file => file.Bytes));
+        var archive = package!;
+        if (feed is not null) {
             downloads = Path.Combine(Path.GetTempPath(), "VelviZo-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(downloads);
             archive = await feed.DownloadAsync(release, downloads, report, stop);
