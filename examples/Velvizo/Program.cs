@@ -12,7 +12,9 @@ using var session = data is null ? null : new FileStream(Path.Combine(data, "cli
 using var updates = InstalledUpdateCheck.PublicSubscriber();
 Console.WriteLine($"upgrade cleanup removed {updates.FinishUpgradeCleanup(app)} bytes");
 if (Environment.GetEnvironmentVariable(ReleaseInstallation.SkipStartupUpdateEnvironmentVariable) is not null) return 0;
-var offer = await updates.CheckAsync(app);
+InstalledUpdateOffer offer;
+try { offer = await updates.CheckAsync(app); }
+catch (Exception error) { Console.WriteLine($"update check failed: {error.Message}"); return 1; }
 Console.WriteLine($"update offer: version {offer.Version}, sequence {offer.Sequence}, {(offer.Available ? "available" : "nothing newer available")}");
 if (!args.Contains("--update") || !offer.Available) return 0;
 // The setup beside the client is trusted only with the SHA-256 that the installed release's signed manifest lists.

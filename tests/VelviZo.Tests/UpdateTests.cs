@@ -56,6 +56,21 @@ public class UpdateTests
         feed.Folder = Path.Combine(f.Output(1), "feed");
         await Assert.ThrowsAsync<IOException>(() => check.CheckAsync(f.AppFolder(second.Id)));
     }
+
+    [Fact]
+    public async Task ClientReportsARefusedUpdateCheckInOneLine()
+    {
+        using var f = new Fixture();
+        await f.Install(f.PublishClient(1));
+        // The built library embeds no keys, so the installed release is refused before the feed is asked.
+        var start = await f.Installation().PrepareLaunchAsync(CancellationToken.None, true);
+        start.RedirectStandardOutput = true;
+        using var client = System.Diagnostics.Process.Start(start)!;
+        var output = client.StandardOutput.ReadToEnd();
+        client.WaitForExit();
+        Assert.Equal(1, client.ExitCode);
+        Assert.EndsWith($"upgrade cleanup removed 0 bytes{Environment.NewLine}update check failed: Unknown release key{Environment.NewLine}", output);
+    }
 }
 
 /// <summary>Reports progress on the caller's thread.</summary>
