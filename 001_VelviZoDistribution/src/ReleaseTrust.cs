@@ -7,7 +7,7 @@ namespace VelviZo.Distribution;
 /// <summary>The publisher keys of one channel, and the rules a signed release must meet.</summary>
 public sealed class ReleaseTrust(ReleaseKey[] keys, string channel, Func<DateTimeOffset>? clock)
 {
-    internal static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
 
     public static T Parse<T>(byte[] json) => JsonSerializer.Deserialize<T>(json, Web) ?? throw new InvalidDataException("Empty JSON document");
 
@@ -27,7 +27,7 @@ public sealed class ReleaseTrust(ReleaseKey[] keys, string channel, Func<DateTim
 
     public VerifiedRelease Verify(byte[] envelope, bool requireCurrent)
     {
-        var signed = TranscriptEnvelope.Read(envelope);
+        var signed = Parse<ReleaseEnvelope>(envelope);
         var key = keys.FirstOrDefault(k => k.Id == signed.KeyId) ?? throw new InvalidDataException("Unknown release key");
         if (!Usable(key)) throw new InvalidDataException("Release key is revoked or belongs to another channel");
         var payload = Convert.FromBase64String(signed.Payload ?? "");

@@ -28,7 +28,4 @@ internal static class TranscriptEnvelope
     }
 
     public static string ReleaseId(byte[] envelope) => Convert.ToHexString(SHA256.HashData(envelope)).ToLowerInvariant();
-
-    public static ReleaseEnvelope Read(byte[] envelope) =>
-        JsonSerializer.Deserialize<ReleaseEnvelope>(envelope, ReleaseTrust.Web) ?? throw new InvalidDataException("Empty release envelope");
 }
