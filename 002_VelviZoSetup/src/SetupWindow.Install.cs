@@ -19,21 +19,28 @@ sealed partial class SetupWindow {
         EnsureSpace(release.Manifest.PackageBytes + release.Manifest.Files.Sum(file => file.Bytes));
         string? downloads = null;
         var archive = package!;
-        if (feed is not null) {
-            downloads = Path.Combine(Path.GetTempPath(), "VelviZo-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(downloads);
-            archive = await feed.DownloadAsync(release, downloads, report, stop);
+        try {
+            if (feed is not null) {
+                downloads = Path.Combine(Path.GetTempPath(), "VelviZo-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(downloads);
+                archive = await feed.DownloadAsync(release, downloads, report, stop);
+            }
+            if (updateAndLaunch) await WaitForPreviousClientAsync(stop);
+            await Task.Run(() => installation.InstallAsync(release.Envelope, archive, stop, report), stop);
+            if (originalRoot is not null && !originalRoot.Equals(installation.Root, StringComparison.OrdinalIgnoreCase)) ImportPrevious();
+            await Register();
+            complete = true;
+            phase.Text = updateAndLaunch ? "VelviZo обновлён" : "VelviZo установлен";
+            progress.Style = System.Windows.Forms.ProgressBarStyle.Continuous; progress.Value = 1000;
+            progressText.Text = $"Версия {release.Manifest.Version}";
+            status.Text = updateAndLaunch ? "VelviZo откроется автоматически." : "Установка завершена.";
+            if (updateAndLaunch) { await LaunchCore(true); closeRequested = true; }
+        } catch when (downloads is not null) {
+            // The caller cleans the download folder only after a finished install, so a failed or
+            // cancelled one removes its downloaded package here.
+            try { ReleaseInstallation.NoLinks(downloads); Directory.Delete(downloads, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+            throw;
         }
-        if (updateAndLaunch) await WaitForPreviousClientAsync(stop);
-        await Task.Run(() => installation.InstallAsync(release.Envelope, archive, stop, report), stop);
-        if (originalRoot is not null && !originalRoot.Equals(installation.Root, StringComparison.OrdinalIgnoreCase)) ImportPrevious();
-        await Register();
-        complete = true;
-        phase.Text = updateAndLaunch ? "VelviZo обновлён" : "VelviZo установлен";
-        progress.Style = System.Windows.Forms.ProgressBarStyle.Continuous; progress.Value = 1000;
-        progressText.Text = $"Версия {release.Manifest.Version}";
-        status.Text = updateAndLaunch ? "VelviZo откроется автоматически." : "Установка завершена.";
-        if (updateAndLaunch) { await LaunchCore(true); closeRequested = true; }
         return downloads;
     }
 }

@@ -43,6 +43,7 @@ public class SetupTests
         {
             Assert.Equal("Настройка VelviZo", host.Text("heading"));
             Assert.Equal("Обновить / восстановить", host.Text("primary"));
+            SetFolder(host, f.Root + Path.DirectorySeparatorChar);
             await host.Call("Install");
         }
         Assert.Equal(second.Id, f.Installation().ReadState()!.Active.ReleaseId);
