@@ -10,5 +10,5 @@ publisher="mono $top/stubs/ReleasePublisher/bin/Debug/net48/ReleasePublisher.exe
 [ -f "$dir/keys/keys.json" ] || $publisher keys "$dir/keys" https://updates.vendor.example https://updates.example
 rm -rf "$dir/app" && mkdir -p "$dir/app"
 cp "$top"/examples/Velvizo/bin/Debug/net48/{*.dll,Velvizo.exe,Velvizo.exe.config} \
-  "$top/002_VelviZoSetup/bin/Debug/net48/VelviZo.Setup.exe" "$dir/app/"
+  "$top/VelviZo.Setup/bin/Debug/net48/VelviZo.Setup.exe" "$dir/app/"
 $publisher release "$dir/keys" "$dir/app" "$dir/r$sequence" "$sequence" "1.0.$sequence"
