@@ -203,7 +203,7 @@ sealed partial class SetupWindow : Form {
     async Task LaunchCore(bool skipStartupUpdate = false) {
         var start = await Task.Run(() => installation.PrepareLaunchAsync(lifetime.Token, true));
         // This variable is set only when the caller asks for startup update to be skipped.
-        if (skipStartupUpdate) start.Environment["VELVIZO_SKIP_STARTUP_UPDATE"] = "1";
+        if (skipStartupUpdate) start.Environment[ReleaseInstallation.SkipStartupUpdateEnvironmentVariable] = "1";
         Process.Start(start)?.Dispose();
     }
     async Task Launch() => await Action(async () => { await LaunchCore(updateAndLaunch); closeRequested = true; });
