@@ -77,7 +77,7 @@ public static class InstalledUpdateHandoff
         return root.FullName;
     }
 
-    public static System.Diagnostics.ProcessStartInfo Prepare(
+    public static ProcessStartInfo Prepare(
         string appDirectory,
         string expectedSha256,
         bool installAndLaunch = false,
