@@ -548,8 +548,8 @@ public sealed partial class ReleaseInstallation
         {
             try
             {
-                var root = At(parent); NoLinks(root); if (!Directory.Exists(root)) continue;
-                foreach (var directory in Directory.EnumerateDirectories(root))
+                var folder = At(parent); NoLinks(folder); if (!Directory.Exists(folder)) continue;
+                foreach (var directory in Directory.EnumerateDirectories(folder))
                 {
                     stop.ThrowIfCancellationRequested();
                     // Only names this installer creates are considered: 64-hex version folders,
