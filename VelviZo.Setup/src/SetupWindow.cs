@@ -111,7 +111,7 @@ sealed partial class SetupWindow : Form {
             // in the VelviZo folder itself.
             using var dialog=new FolderBrowserDialog{Description="Выберите папку для VelviZo"}; dialog.SelectedPath=Path.GetDirectoryName(folder.Text)??"";
             // The chosen folder is used as is only if it is named VelviZo or already holds an
-            // installation. Otherwise an VelviZo subfolder is appended, so picking a broad folder
+            // installation. Otherwise a VelviZo subfolder is appended, so picking a broad folder
             // does not install into it directly.
             if(dialog.ShowDialog(this)==DialogResult.OK)folder.Text=Path.GetFileName(dialog.SelectedPath).Equals("VelviZo",StringComparison.OrdinalIgnoreCase)||File.Exists(Path.Combine(dialog.SelectedPath,"installation.json"))?dialog.SelectedPath:Path.Combine(dialog.SelectedPath,"VelviZo");
         };
