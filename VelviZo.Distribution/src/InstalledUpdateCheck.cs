@@ -93,11 +93,9 @@ public static class InstalledUpdateHandoff
             !ReleaseTrust.Hex(release.Name, 64))
             throw new IOException("Для обновлений установите VelviZo через установщик.");
         ReleaseInstallation.NoLinks(app.FullName);
-        byte[] installationBytes = ReleaseInstallation.ReadBounded(
-            Path.Combine(root.FullName, "installation.json"), 4096);
-        using JsonDocument installationDocument = JsonDocument.Parse(installationBytes);
-        byte[] activeBytes = ReleaseInstallation.ReadBounded(Path.Combine(root.FullName, "active.json"), 8192);
-        using JsonDocument activeDocument = JsonDocument.Parse(activeBytes);
+        using JsonDocument installationDocument = JsonDocument.Parse(ReleaseInstallation.ReadBounded(
+            Path.Combine(root.FullName, "installation.json"), 4096));
+        using JsonDocument activeDocument = JsonDocument.Parse(ReleaseInstallation.ReadBounded(Path.Combine(root.FullName, "active.json"), 8192));
         if (installationDocument.RootElement.GetProperty("product").GetString() != "VelviZo" ||
             installationDocument.RootElement.GetProperty("format").GetInt32() != 1 ||
             activeDocument.RootElement.GetProperty("active").GetProperty("releaseId").GetString() != release.Name)

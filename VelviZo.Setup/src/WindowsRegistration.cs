@@ -40,8 +40,7 @@ internal sealed class WindowsRegistration
         if (key?.GetValue("InstallLocation") is not string value) return null;
         try
         {
-            var installation = new ReleaseInstallation(value, trust);
-            return installation.ReadState() == null ? null : value;
+            return new ReleaseInstallation(value, trust).ReadState() == null ? null : value;
         }
         catch(IOException)
         {
